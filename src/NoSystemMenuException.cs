@@ -1,0 +1,9 @@
+using System;
+
+/// <summary>
+/// Carries no message or inner exception, so callers can tell it apart only by its type.
+/// </summary>
+public class NoSystemMenuException : Exception
+{
+    public NoSystemMenuException() { }
+}
