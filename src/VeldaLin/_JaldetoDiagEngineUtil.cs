@@ -788,7 +788,7 @@ namespace VeldaLin
             }
         }
 
-        private static string AppCrashDumpRegKeyRoot
+        internal static string AppCrashDumpRegKeyRoot
         {
             get
             {
