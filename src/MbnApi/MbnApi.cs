@@ -448,4 +448,45 @@ namespace MbnApi
 
         public uint dataClass;
     }
+
+    [
+    TypeIdentifier("dcbbbab6-0001-4bbb-aaee-338e368af6fa", "MbnApi.MBN_VOICE_CLASS")
+    ]
+    public enum MBN_VOICE_CLASS
+    {
+        MBN_VOICE_CLASS_NONE,
+        MBN_VOICE_CLASS_NO_VOICE,
+        MBN_VOICE_CLASS_SEPARATE_VOICE_DATA,
+        MBN_VOICE_CLASS_SIMULTANEOUS_VOICE_DATA
+    }
+
+    [
+    TypeIdentifier("dcbbbab6-0001-4bbb-aaee-338e368af6fa", "MbnApi.MBN_VOICE_CALL_STATE")
+    ]
+    public enum MBN_VOICE_CALL_STATE
+    {
+        MBN_VOICE_CALL_STATE_NONE,
+        MBN_VOICE_CALL_STATE_IN_PROGRESS,
+        MBN_VOICE_CALL_STATE_HANGUP
+    }
+
+    [
+    TypeIdentifier("dcbbbab6-0001-4bbb-aaee-338e368af6fa", "MbnApi.MBN_SMS_FORMAT")
+    ]
+    public enum MBN_SMS_FORMAT
+    {
+        MBN_SMS_FORMAT_NONE,
+        MBN_SMS_FORMAT_PDU,
+        MBN_SMS_FORMAT_TEXT
+    }
+
+    [
+    StructLayout(LayoutKind.Sequential, Pack=0x4), TypeIdentifier("dcbbbab6-0001-4bbb-aaee-338e368af6fa", "MbnApi.MBN_SMS_STATUS_INFO")
+    ]
+    public struct MBN_SMS_STATUS_INFO
+    {
+        public uint flag;
+
+        public uint messageIndex;
+    }
 }
