@@ -133,6 +133,11 @@ namespace VeldaLin
 		/// </summary>
 		void BranoLin_Load(object sender, EventArgs e)
 		{
+			// Mono raises Load again each time the handle is recreated (ShowInTaskbar does that).
+			if (m_iEngine != null)
+			{
+				return;
+			}
 			// Restore the last location
 			try
 			{
@@ -239,9 +244,12 @@ namespace VeldaLin
 				if (m_bSilent)
 				{
 					// The minimal should be after load
-					WindowState = FormWindowState.Minimized;
-					Minimize(true);
-					Collect();
+					BeginInvoke(new MethodInvoker(delegate
+					{
+						WindowState = FormWindowState.Minimized;
+						Minimize(true);
+						Collect();
+					}));
 				}
 			}
 			catch (Exception e1)
@@ -269,6 +277,7 @@ namespace VeldaLin
 					systemMenu.AppendMenu(m_HelpID, GetString("IDS_HELP_MENU"));
 				}
 				systemMenu.AppendMenu(m_AboutID, GetString("IDS_ABOUT_MENU"));
+				systemMenu.AppendMenu(m_ClearLogID, GetString("IDS_CLEAR_LOGS"));
 
 				// A 16x16 copy of the form icon is used as the menu item bitmap.
 				Icon icon = new Icon(Icon, 16, 16);
@@ -536,7 +545,7 @@ namespace VeldaLin
 		/// <param name="m"></param>
 		protected override void WndProc(ref System.Windows.Forms.Message m)
 		{
-			if (m.Msg == (int)Msg.WM_SYSCOMMAND)
+			if (m.Msg == (int)WindowMessages.wmSysCommand)
 			{
 				int wParam = (int)m.WParam;
 				switch (wParam)
