@@ -243,11 +243,12 @@ namespace VeldaLin
 				StatusText = "IDS_COLLECTION_HELP";
 				if (m_bSilent)
 				{
-					// The minimal should be after load
+					// The minimal should be after load. The taskbar is left first, since Mono restores
+					// a minimised window when it recreates the handle for ShowInTaskbar.
 					BeginInvoke(new MethodInvoker(delegate
 					{
-						WindowState = FormWindowState.Minimized;
 						Minimize(true);
+						WindowState = FormWindowState.Minimized;
 						Collect();
 					}));
 				}
@@ -605,6 +606,7 @@ namespace VeldaLin
 			// The window is restored so the completion prompt is not hidden behind a minimised or
 			// tray-only window.
 			WindowState = FormWindowState.Normal;	// Restore from minimized if silent
+			Minimize(false);	// Under Mono the window may be restored already, and no Resize follows
 			notifyIcon.Text = Text;
 			EnableCollection(true);
 			if (strPackagePath != null)
@@ -838,6 +840,7 @@ namespace VeldaLin
 		void notifyIcon_DoubleClick(object sender, EventArgs e)
 		{
 			WindowState = FormWindowState.Normal;
+			Minimize(false);	// Under Mono the window may be restored already, and no Resize follows
 		}
 
 		void dateTimePicker_ValueChanged(object sender, EventArgs e)
