@@ -97,6 +97,25 @@ namespace BranoLin.Tests
         }
 
         [Fact]
+        public void ConfigListReplacesTheBuiltInComponents()
+        {
+            Reset(0);
+            string config = Path.Combine(System.Windows.Forms.Application.StartupPath, "BranoLinConfig.xml");
+            File.WriteAllText(config, "<BranoLinConfig><Body><items config='LoggingKeyCU'><item>OnlyThis</item></items></Body></BranoLinConfig>");
+            try
+            {
+                CVeldaLin engine = new CVeldaLin();
+                Assert.Equal(-1, Flags("OnlyThis"));
+                Assert.Equal(5, Flags("Watcher"));
+                GC.KeepAlive(engine);
+            }
+            finally
+            {
+                File.Delete(config);
+            }
+        }
+
+        [Fact]
         public void ElevatedEngineStartsWithoutEtwAndDriverLogsStillCollectsTheTraceFolder()
         {
             if (!Env.Elevated)
