@@ -400,6 +400,7 @@ namespace VeldaLin
 					// The window is restored so the tooltip can be seen after a silent, minimised
 					// start.
 					WindowState = FormWindowState.Normal;	// Restore from minimized if silent
+					Minimize(false);	// Under Mono the window may be restored already, and no Resize follows
 					textBoxPackagePath.SelectAll();
 					textBoxPackagePath.Focus();
 					ShowToolTip(textBoxPackagePath, e1.Message);

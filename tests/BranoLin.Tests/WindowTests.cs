@@ -337,6 +337,16 @@ namespace BranoLin.Tests
                     }
                     Assert.True(Ui.Pump(() => form.WindowState == FormWindowState.Normal && form.ShowInTaskbar, 5000));
                     form.Close();
+
+                    // Into a missing folder, the window leaves the tray and shows why.
+                    form = Program.CreateForm(new[] { "/hide", Path.Combine(dir, "missing", "pkg") });
+                    icon = Ui.Field<NotifyIcon>(form, "notifyIcon");
+                    form.Show();
+                    Assert.True(Ui.Pump(() => Ui.Status(form) == Ui.Text("IDS_ERR_INVALID_PATH"), 5000));
+                    Ui.Pump(300);
+                    Assert.True(form.Visible && form.ShowInTaskbar && !icon.Visible);
+                    Assert.Equal(FormWindowState.Normal, form.WindowState);
+                    form.Close();
                 });
                 Assert.True(tray);
                 Assert.Equal(new[] { Format("IDS_SUCCESS_INFO", "silent.zip") }, texts);
