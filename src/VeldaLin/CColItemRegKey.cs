@@ -60,7 +60,7 @@ namespace VeldaLin
                 string strRegFileExt = ".reg.txt";
                 // Adds ".reg.txt" only when missing, so "Dot NET Info" and "Dot NET Info.reg.txt"
                 // both give the same file name.
-                if (Path.GetExtension(value) == strRegFileExt)
+                if (value.EndsWith(strRegFileExt))
                 {
                     SourceFilter = value;
                 }
@@ -109,8 +109,8 @@ namespace VeldaLin
 
         /// <summary>
         /// Recurses depth first, writing the key name in brackets, then each value as
-        /// 'name'=kind:'data'. A value or subkey that fails is logged and skipped, so one
-        /// unreadable branch never stops the dump.
+        /// 'name'=kind:'data', binary data as hex bytes and multi-strings comma separated. A value
+        /// or subkey that fails is logged and skipped, so one unreadable branch never stops the dump.
         /// </summary>
         protected void EnumKey(RegistryKey key, StreamWriter sw)
         {
@@ -120,7 +120,10 @@ namespace VeldaLin
             {
                 try
                 {
-                    sw.WriteLine("'{0}'={1}:'{2}'", (object)strInKey, (object)key.GetValueKind(strInKey), key.GetValue(strInKey));
+                    object objValue = key.GetValue(strInKey);
+                    if (objValue is byte[]) objValue = BitConverter.ToString((byte[])objValue);
+                    if (objValue is string[]) objValue = string.Join(", ", (string[])objValue);
+                    sw.WriteLine("'{0}'={1}:'{2}'", (object)strInKey, (object)key.GetValueKind(strInKey), objValue);
                 }
                 catch (Exception e)
                 {
@@ -132,7 +135,10 @@ namespace VeldaLin
             {
                 try
                 {
-                    EnumKey(key.OpenSubKey(strSubKey), sw);
+                    using (RegistryKey subKey = key.OpenSubKey(strSubKey))
+                    {
+                        EnumKey(subKey, sw);
+                    }
                 }
                 catch (Exception e)
                 {
@@ -159,10 +165,13 @@ namespace VeldaLin
                 // Strips the hive prefix, e.g. "HKEY_LOCAL_MACHINE\SOFTWARE\X" opens "SOFTWARE\X"
                 // under the local machine root. A missing key gives null and leaves the file empty
                 // apart from nothing written.
-                RegistryKey rkey = RegRoot.OpenSubKey(m_strKey.Substring(m_strKey.IndexOf(@"\") + 1), false);
-                if (rkey != null)
+                using (RegistryKey rootKey = RegRoot)
+                using (RegistryKey rkey = rootKey.OpenSubKey(m_strKey.Substring(m_strKey.IndexOf(@"\") + 1), false))
                 {
-                    EnumKey(rkey, tempFileWriter);
+                    if (rkey != null)
+                    {
+                        EnumKey(rkey, tempFileWriter);
+                    }
                 }
             }
             catch (Exception e)

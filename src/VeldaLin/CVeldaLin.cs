@@ -50,9 +50,9 @@ namespace VeldaLin
             try
             {
                 // The registry holds an offset from today, not a date, so the window slides with
-                // the clock. With a stored offset of 3 days the start becomes today minus 10 days.
-                // A missing value parses as zero and keeps the 7-day default.
-                m_timeStart -= TimeSpan.Parse(GetRegValue(EngineKey, CollectionStartOffset, TimeSpan.Zero));
+                // the clock. With a stored offset of 3 days the start becomes today minus 3 days.
+                // A missing value keeps the 7-day default.
+                m_timeStart = DateTime.Today - TimeSpan.Parse(GetRegValue(EngineKey, CollectionStartOffset, DateTime.Today - m_timeStart));
                 Console.WriteLine("Collected objects from {0}", m_timeStart.ToString());
             }
             catch (Exception exc)
@@ -157,7 +157,7 @@ namespace VeldaLin
             Console.WriteLine("SetStartTime(time = {0:G})", time);
             m_timeStart = time;
             // Only the distance from today is stored, not the date. A start 5 days ago stores 5
-            // days, and the next run adds that to its own 7-day default.
+            // days, and the next run starts 5 days before its own today.
             Registry.SetValue(EngineKey, CollectionStartOffset, DateTime.Today - time);
         }
 
@@ -356,12 +356,13 @@ namespace VeldaLin
             uint uiColRes = 0;
 
             Console.WriteLine("Creating package {0}, Filter = {1:X}, Time = {2:G}", m_strPackageName, m_uiObjs, m_timeStart);
-            // The archive is opened outside the try. If opening fails, the exception escapes the
-            // thread and no completion is reported.
-            ZipArchive archive = ZipFile.Open(m_strPackageName, ZipArchiveMode.Create);
+            ZipArchive archive = null;
 
             try
             {
+                // If opening fails, the catch below reports the engine log with a zero result.
+                archive = ZipFile.Open(m_strPackageName, ZipArchiveMode.Create);
+
                 // The embedded flag is read before the category mask below clears it.
                 bool bElevatedPackage = ((m_uiObjs & (uint)CVeldaLinDefines.cSWObjEmbedded) != 0); // Embeddned elevated package
 
@@ -521,12 +522,19 @@ namespace VeldaLin
                 Console.WriteLine(exc.Message);
                 Console.WriteLine(exc.StackTrace);
 
-                // If the archive is already disposed when the exception is thrown, archive is null
-                // here and this line throws a NullReferenceException.
-                archive.Dispose(); // Close the package
+                // The archive is null here when it was never opened or is already disposed.
+                if (archive != null) archive.Dispose(); // Close the package
                 archive = null;
 
-                File.Delete(m_strPackageName);
+                try
+                {
+                    File.Delete(m_strPackageName);
+                }
+                catch (Exception excd)
+                {
+                    Console.WriteLine(excd.Message);
+                    Console.WriteLine(excd.StackTrace);
+                }
                 // After a failure the completion callback gets the engine log path and a zero
                 // result instead of the package.
                 m_strPackageName = CVeldaLinLog.LogPath; // init with fallback log path+fname 

@@ -21,6 +21,11 @@ namespace BranoLin.Tests
                 Env.MakeFile(Path.Combine(Env.AppDataLogs, "Watcher_app.log")),
                 Env.MakeFile(Path.Combine(Env.AppDataLogs, "Mbn_app.log")),
                 Env.MakeFile(Path.Combine(Path.GetTempPath(), "MSI_app.log")) };
+            using (RegistryKey key = Registry.CurrentUser.CreateSubKey(@"SOFTWARE\JalleTro\WebUpdater"))
+            {
+                key.SetValue("Data", new byte[] { 1, 2, 255 }, RegistryValueKind.Binary);
+                key.SetValue("Servers", new[] { "a", "b" }, RegistryValueKind.MultiString);
+            }
             try
             {
                 string package = Path.Combine(dir, "app.zip"), reported;
@@ -34,9 +39,13 @@ namespace BranoLin.Tests
                 Assert.Equal(package, reported);
                 Assert.NotEqual(0u, result);
                 Assert.Contains("Package: " + package, Engine.Read(package, "VeldaLin.log"));
+                string web = Engine.Read(package, "Web Updater/Web Updater.reg.txt");
+                Assert.Contains("'Data'=Binary:'01-02-FF'", web);
+                Assert.Contains("'Servers'=MultiString:'a, b'", web);
             }
             finally
             {
+                Registry.CurrentUser.DeleteSubKeyTree(@"SOFTWARE\JalleTro\WebUpdater", false);
                 Env.Remove(inputs);
                 Env.Remove(dir);
             }
@@ -169,6 +178,12 @@ namespace BranoLin.Tests
             Assert.True(done.WaitOne(60000));
             Assert.Equal(Path.Combine(dir, "noext.zip"), path);
             Assert.True(File.Exists(path));
+
+            // A folder that is missing fails on the worker thread: the log is reported instead.
+            done.Reset();
+            Assert.True(engine.Collect(Path.Combine(dir, "missing", "pkg.zip")));
+            Assert.True(done.WaitOne(60000));
+            Assert.Equal(CVeldaLinLog.LogPath, path);
             Env.Remove(dir);
         }
 
@@ -180,8 +195,7 @@ namespace BranoLin.Tests
             engine.SetStartTime(DateTime.Today.AddDays(-3));
             CVeldaLin next = new CVeldaLin();
             Assert.Equal(0x04000000u, next.GetObjectsToCollect());
-            // The stored offset is added to the next run's own 7-day default.
-            Assert.Equal(DateTime.Today.AddDays(-10), next.GetStartTime());
+            Assert.Equal(DateTime.Today.AddDays(-3), next.GetStartTime());
         }
     }
 }
