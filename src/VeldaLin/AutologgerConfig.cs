@@ -194,7 +194,7 @@ namespace VeldaLin
                 RegistryKey key = rootKey.OpenSubKey(ALKey + "\\" + sessions[0].Session);
                 if (key != null)
                 {
-                    RegistryKey key1 = rootKey.CreateSubKey(ALKey + "\\" + sessions[0].Session);
+                    RegistryKey key1 = rootKey.OpenSubKey(ALKey + "\\" + sessions[0].Session);
                     if (key1 != null)
                     {
                         object keyValue = key1.GetValue("Start");
@@ -235,7 +235,7 @@ namespace VeldaLin
                         //HKEY_LOCAL_MACHINE\SYSTEM\CurrentControlSet\Control\WMI\Autologger
                         //jaldeto_mhitrace_autologger
                         key.SetValue("ClockType", m_clockType, RegistryValueKind.DWord);                        
-                        key.SetValue("FileName", @"%%SystemRoot%%\System32\LogFiles\WMI\" + sessions[i].SessionLogFileName, RegistryValueKind.String);                        
+                        key.SetValue("FileName", @"%SystemRoot%\System32\LogFiles\WMI\" + sessions[i].SessionLogFileName, RegistryValueKind.ExpandString);                        
                         key.SetValue("GUID", sessions[i].GUID, RegistryValueKind.String);                        
                         key.SetValue("LogFileMode", m_logFileMode, RegistryValueKind.DWord);                        
                         key.SetValue("MaxFileSize", m_maxFileSize, RegistryValueKind.DWord);                        
@@ -273,8 +273,8 @@ namespace VeldaLin
         
         /// <summary>
         /// Writes EnableDisable as Start for every session: 1 starts the sessions at next boot and
-        /// 0 stops them. When the configuration is absent, the defaults are written instead and the
-        /// argument is not used, so Start ends up as m_start (1).
+        /// 0 stops them. When the configuration is absent, the defaults are written with Start set
+        /// to the argument.
         /// </summary>
         public void EnableDisableAutoLogger(int EnableDisable = 1)
         {
@@ -298,6 +298,7 @@ namespace VeldaLin
                 }
                 else
                 {
+                    m_start = EnableDisable;
                     AddALConfig();
                 }
             }

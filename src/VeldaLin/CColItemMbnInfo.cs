@@ -38,8 +38,8 @@ namespace VeldaLin
                 {
                     if (IsCancelled())
                     {
-                        // This return leaves the writer open and skips base.Collect, so no file is
-                        // added.
+                        // This return skips base.Collect, so no file is added.
+                        sw.Close();
                         return 0;
                     }
                     sw.WriteLine(Environment.NewLine + "InterfaceID:         " + mbnInt.InterfaceID);
@@ -194,6 +194,7 @@ namespace VeldaLin
                     {
                         if (IsCancelled())
                         {
+                            sw.Close();
                             return 0;
                         }
                         try

@@ -47,9 +47,9 @@ namespace VeldaLin
         public const uint cSWObjDevInfo = 0x100000;  //    "      Device Information from the modem         
 
         /// <summary>
-        /// This covers bits 0x01 through 0x80000 only. cSWObjDevInfo 0x100000 lies outside it.
+        /// This covers bits 0x01 through cSWObjDevInfo 0x100000.
         /// </summary>
-        public const uint cSWObjAll = 0xFFFFF;      // All collection objects
+        public const uint cSWObjAll = 0x1FFFFF;      // All collection objects
 
         // Flags only bits (already registered service mapped into the highest part of the packed int)
 

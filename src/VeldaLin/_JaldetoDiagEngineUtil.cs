@@ -67,35 +67,38 @@ namespace VeldaLin
             {
                 if ( IsCancelled() ) return 0;
 
-                Process cmd = new Process();
-                cmd.StartInfo = new ProcessStartInfo(CmdName);
-                cmd.StartInfo.UseShellExecute = false;
-                cmd.StartInfo.CreateNoWindow = true;
-                cmd.StartInfo.WindowStyle = ProcessWindowStyle.Hidden;
-                cmd.StartInfo.Arguments = Arguments;
-                cmd.StartInfo.RedirectStandardOutput = RedirectOutput;
-                
-                Console.WriteLine("Executing {0} {1}", CmdName, Arguments);
-
-                if ( cmd.Start() )
+                using (Process cmd = new Process())
                 {
-                    if (RedirectOutput)
+                    cmd.StartInfo = new ProcessStartInfo(CmdName);
+                    cmd.StartInfo.UseShellExecute = false;
+                    cmd.StartInfo.CreateNoWindow = true;
+                    cmd.StartInfo.WindowStyle = ProcessWindowStyle.Hidden;
+                    cmd.StartInfo.Arguments = Arguments;
+                    cmd.StartInfo.RedirectStandardOutput = RedirectOutput;
+                
+                    Console.WriteLine("Executing {0} {1}", CmdName, Arguments);
+
+                    if ( cmd.Start() )
                     {
-                        StreamWriter sw = new StreamWriter(SourceFilterPath);
-                        sw.Write(cmd.StandardOutput.ReadToEnd());
-                        sw.Flush(); sw.Close();
-                    }
+                        if (RedirectOutput)
+                        {
+                            using (StreamWriter sw = new StreamWriter(SourceFilterPath))
+                            {
+                                sw.Write(cmd.StandardOutput.ReadToEnd());
+                            }
+                        }
 
-                    // The pid is kept only while the process is being awaited. If an exception
-                    // occurs, the catch block kills the process by this pid. It stays 0 when the
-                    // failure happens before start or after exit.
-                    iPid = cmd.Id;
+                        // The pid is kept only while the process is being awaited. If an exception
+                        // occurs, the catch block kills the process by this pid. It stays 0 when the
+                        // failure happens before start or after exit.
+                        iPid = cmd.Id;
 
-                    cmd.WaitForExit();
+                        cmd.WaitForExit();
                     
-                    iPid = 0;
+                        iPid = 0;
 
-                    return base.Collect();
+                        return base.Collect();
+                    }
                 }
             }
             catch (Exception e)
@@ -174,9 +177,10 @@ namespace VeldaLin
         /// </summary>
         public override uint Collect()
         {
+            StreamWriter sw = null;
             try
             {
-                StreamWriter sw = new StreamWriter(SourceFilterPath);
+                sw = new StreamWriter(SourceFilterPath);
 
                 sw.WriteLine("JalleTro Device Information");
 
@@ -231,6 +235,10 @@ namespace VeldaLin
             {
                 Console.WriteLine(e.Message);
                 Console.WriteLine(e.StackTrace);
+            }
+            finally
+            {
+                if (sw != null) sw.Close();
             }
             return 0;
         }
@@ -546,10 +554,9 @@ namespace VeldaLin
 
             try
             {
-                // Opened through the default view, whereas EnableAppCrashDump opens the 64-bit
-                // view. When the key is missing this returns null, and the helper Collect then
-                // returns 0 for every list.
-                RegistryKey key = Registry.LocalMachine.OpenSubKey(AppCrashDumpRegKeyRoot);
+                // Opened through the 64-bit view, as EnableAppCrashDump writes it. When the key is
+                // missing this returns null, and the helper Collect then returns 0 for every list.
+                RegistryKey key = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry64).OpenSubKey(AppCrashDumpRegKeyRoot);
 
                 // Global dump folder
                 string strGlobalDumpFolder = GetRegValue(key, DumpFolderRegValName);
@@ -619,8 +626,8 @@ namespace VeldaLin
             {
                 // Opens the 64-bit registry view explicitly, so that a 32-bit process writes to
                 // the same LocalDumps key a 64-bit process would.
-                RegistryKey key = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry64);
-                key = key.CreateSubKey(AppCrashDumpRegKeyRoot);
+                RegistryKey baseKey = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry64);
+                RegistryKey key = baseKey.CreateSubKey(AppCrashDumpRegKeyRoot);
 
                 // Create app-specific dump folder
                 // Read a config file for executable name(s)
@@ -629,7 +636,10 @@ namespace VeldaLin
                 foreach (string item in AppCrashDumpRegKeySW(ref cfg))
                 {
                     Console.WriteLine("Creating application crash dump key '{0}'", item);
-                    CheckDumpFolder(key.CreateSubKey(item));
+                    using (RegistryKey subKey = key.CreateSubKey(item))
+                    {
+                        CheckDumpFolder(subKey);
+                    }
                 }
 
                 // Which architecture list is used depends on the bitness of this process, not of
@@ -638,10 +648,14 @@ namespace VeldaLin
                 foreach (string item in (IntPtr.Size == 8 ? AppCrashDumpRegKeySW64(ref cfg) : AppCrashDumpRegKeySW32(ref cfg)))
                 {
                     Console.WriteLine("Creating application crash dump key '{0}'", item);
-                    CheckDumpFolder(key.CreateSubKey(item));
+                    using (RegistryKey subKey = key.CreateSubKey(item))
+                    {
+                        CheckDumpFolder(subKey);
+                    }
                 }
 
-                key = null;
+                key.Close();
+                baseKey.Close();
 
                 return true;
             }
@@ -679,8 +693,8 @@ namespace VeldaLin
                 // Resets the folder when the value starts with a quote, or when it uses a %
                 // variable anywhere but at the start. It also resets a value starting with % whose
                 // third and fourth characters are ":\". Only a value with no %, or one beginning
-                // with a variable, is kept as it stands.
-                bReset = strFolder[0] == '"' || (strFolder.Contains("%") && (strFolder[0] != '%' || (strFolder[2] == ':' && strFolder[3] == '\\')));
+                // with a variable, is kept as it stands; so is an empty value.
+                bReset = strFolder.StartsWith("\"") || (strFolder.Contains("%") && (strFolder[0] != '%' || (strFolder.Length > 3 && strFolder[2] == ':' && strFolder[3] == '\\')));
             }
             if (bReset)
             {

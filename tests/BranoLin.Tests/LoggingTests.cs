@@ -125,16 +125,45 @@ namespace BranoLin.Tests
             Reset(1);
             string dir = Env.NewDir();
             string trace = Env.MakeFile(Path.Combine(CColItemDriverLogs.DriverLogPath(true), "elevated.etl"));
+            // An empty dump folder of one executable does not stop the others being set up.
+            const string dumps = @"HKEY_LOCAL_MACHINE\Software\Microsoft\Windows\Windows Error Reporting\LocalDumps";
+            Registry.SetValue(dumps + @"\BinUpdater.exe", "DumpFolder", "");
+            Registry.LocalMachine.DeleteSubKeyTree(CColItemAppCrashDump.AppCrashDumpRegKeyRoot + @"\FDT.exe", false);
             try
             {
                 var entries = Engine.Collect(0x10, Path.Combine(dir, "elevated.zip"));
                 Assert.Contains("Driver Logs/elevated.etl", entries);
                 Assert.Equal(-1, Registry.GetValue(@"HKEY_LOCAL_MACHINE\SOFTWARE\JalleTro\TBD\JaldetoService", "TraceFlags", null));
+                Assert.Equal(10, Registry.GetValue(dumps + @"\FDT.exe", "DumpCount", null));
             }
             finally
             {
                 Env.Remove(trace, dir);
                 EndEngines();
+            }
+        }
+
+        [Fact]
+        public void AutoLoggerDisabledBeforeItsConfigExistsStaysOffAndLogsUnderTheWindowsFolder()
+        {
+            const string sessions = @"SYSTEM\CurrentControlSet\Control\WMI\AutoLogger";
+            Registry.LocalMachine.DeleteSubKeyTree(sessions, false);
+            try
+            {
+                AutologgerConfig config = new AutologgerConfig();
+                config.EnableDisableAutoLogger(0);
+                Assert.False(config.IsALEnabled());
+                config.EnableDisableAutoLogger(1);
+                Assert.True(config.IsALEnabled());
+                using (RegistryKey key = Registry.LocalMachine.OpenSubKey(sessions + @"\Swser"))
+                {
+                    Assert.Equal(RegistryValueKind.ExpandString, key.GetValueKind("FileName"));
+                    Assert.Equal(@"%SystemRoot%\System32\LogFiles\WMI\jaldeto_sertrace_autologger.etl", key.GetValue("FileName", null, RegistryValueOptions.DoNotExpandEnvironmentNames));
+                }
+            }
+            finally
+            {
+                Registry.LocalMachine.DeleteSubKeyTree(sessions, false);
             }
         }
     }

@@ -264,36 +264,40 @@ namespace Microsoft.OfficeCommunicationsServer.Applications.Common.UnitTests
                 string driverMaskVariable = "QCDriverDebugMask";
                 // If the class key is missing, the null key fails here, and the outer catch logs
                 // it and skips the whole class.
-                RegistryKey registryKey = Registry.LocalMachine.OpenSubKey("SYSTEM\\CurrentControlSet\\Control\\Class\\{" + guid + "}");
-                string[] subKeyNames = registryKey.GetSubKeyNames();
-                foreach (string subKeyName in subKeyNames)
+                using (RegistryKey registryKey = Registry.LocalMachine.OpenSubKey("SYSTEM\\CurrentControlSet\\Control\\Class\\{" + guid + "}"))
                 {
-                    try
+                    string[] subKeyNames = registryKey.GetSubKeyNames();
+                    foreach (string subKeyName in subKeyNames)
                     {
-                        // Opening for writing needs admin rights. A failure, or a subkey without
-                        // ProviderName, is logged and the loop moves to the next subkey.
-                        RegistryKey subKey = registryKey.OpenSubKey(subKeyName, true);
-                        if (subKey.GetValue("ProviderName").ToString().StartsWith("Sierra Wireless"))
+                        try
                         {
-                            if (enable)
+                            // Opening for writing needs admin rights. A failure, or a subkey without
+                            // ProviderName, is logged and the loop moves to the next subkey.
+                            using (RegistryKey subKey = registryKey.OpenSubKey(subKeyName, true))
                             {
-                                subKey.SetValue(driverMaskVariable, 1);
-                            }
-                            else
-                            {
-                                // Passing false means a value that is already gone raises no
-                                // error, so cleanup can run more than once.
-                                subKey.DeleteValue(driverMaskVariable, false);
+                                if (subKey.GetValue("ProviderName").ToString().StartsWith("Sierra Wireless"))
+                                {
+                                    if (enable)
+                                    {
+                                        subKey.SetValue(driverMaskVariable, 1);
+                                    }
+                                    else
+                                    {
+                                        // Passing false means a value that is already gone raises no
+                                        // error, so cleanup can run more than once.
+                                        subKey.DeleteValue(driverMaskVariable, false);
+                                    }
+                                }
                             }
                         }
+                        catch (Exception e)
+                        {
+                            Console.WriteLine(e.Message);
+                            Console.WriteLine(e.StackTrace);
+                        }
                     }
-                    catch (Exception e)
-                    {
-                        Console.WriteLine(e.Message);
-                        Console.WriteLine(e.StackTrace);
-                    }
+                    registryKey.Flush();
                 }
-                registryKey.Flush();
             }
             catch (Exception e)
             {
