@@ -42,6 +42,7 @@ namespace VeldaLin
 		/// The name is stored lower-cased, to match the lower-cased comparison in Collect.
 		/// </summary>
 		private string m_strBrowsedFile;				// Store the path of file used in saving dialog box, to suppress Overwrite confirmation while browsed one is applied
+		private ToolTip m_toolTip;						// Tooltip for invalid input, created on first use
 
 		#endregion
 
@@ -310,8 +311,8 @@ namespace VeldaLin
 					}
 				}
 				// A standalone user close keeps the logging change. Unless run from the CS loader,
-				// the form is only hidden and stays alive, so Cleanup below is not reached on that
-				// path.
+				// the form is only hidden and stays alive, so Cleanup below is skipped on that
+				// path, and the position is still saved.
 				if (!m_bEmbedded && e.CloseReason == CloseReason.UserClosing)
 				{
 					m_iEngine.KeepLoggingChange();
@@ -319,10 +320,12 @@ namespace VeldaLin
 					{
 						Hide();
 						e.Cancel = true;
-						return;
 					}
 				}
-				m_iEngine.Cleanup();
+				if (!e.Cancel)
+				{
+					m_iEngine.Cleanup();
+				}
 			}
 			// The position is written as DWORDs under AppKey. BranoLin_Load reads it back on the
 			// next start.
@@ -349,9 +352,13 @@ namespace VeldaLin
 		{
 			string message = GetString(strID);
 			toolStripStatusLabel.Text = message;
-			ToolTip toolTip = new ToolTip();
-			toolTip.SetToolTip(control, message);
-			toolTip.Show(message, control, 2000);
+			// One tooltip serves every call and is disposed with the form's components.
+			if (m_toolTip == null)
+			{
+				m_toolTip = new ToolTip(components);
+			}
+			m_toolTip.SetToolTip(control, message);
+			m_toolTip.Show(message, control, 2000);
 		}
 
 		/// <summary>

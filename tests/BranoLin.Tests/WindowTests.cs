@@ -275,7 +275,19 @@ namespace BranoLin.Tests
                 VeldaLin.BranoLin form = Ui.Open(embedded: true);
                 form.Close();
                 Assert.True(form.IsDisposed && RestoresLogging(form));
+
+                // A hosting process's window is only hidden, and keeps its position too.
+                string file = "";
+                DateTime start = DateTimePicker.MinimumDateTime;
+                form = new VeldaLin.BranoLin(ref file, uint.MaxValue, ref start, false, false, false, false);
+                form.Show();
+                Ui.Pump(300);
+                form.Location = new System.Drawing.Point(140, 70);
+                form.Close();
+                Assert.False(form.IsDisposed || form.Visible);
+                form.Dispose();
             });
+            Assert.Equal(140, Registry.GetValue(AppKey, "X", null));
             Env.Remove(inputs);
             Env.Remove(dir);
         }
