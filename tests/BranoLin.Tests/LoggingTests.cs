@@ -126,7 +126,7 @@ namespace BranoLin.Tests
             string dir = Env.NewDir();
             string trace = Env.MakeFile(Path.Combine(CColItemDriverLogs.DriverLogPath(true), "elevated.etl"));
             // An empty dump folder of one executable does not stop the others being set up.
-            const string dumps = @"HKEY_LOCAL_MACHINE\Software\Microsoft\Windows\Windows Error Reporting\LocalDumps";
+            string dumps = @"HKEY_LOCAL_MACHINE\" + CColItemAppCrashDump.AppCrashDumpRegKeyRoot;
             Registry.SetValue(dumps + @"\BinUpdater.exe", "DumpFolder", "");
             Registry.LocalMachine.DeleteSubKeyTree(CColItemAppCrashDump.AppCrashDumpRegKeyRoot + @"\FDT.exe", false);
             try
