@@ -46,13 +46,13 @@ namespace VeldaLin
         {
             get
             {
-                // Built once, lazily, with empty port, maximum port number and minimum lock date.
+                // Built once, lazily, with no package path, filter or start date given.
                 if (m_BranoLin == null)
                 {
-                    string strPort = "";
-                    uint port = uint.MaxValue;
-                    DateTime dttmModemLocked = DateTimePicker.MinimumDateTime;
-                    m_BranoLin = new BranoLin(ref strPort, port, ref dttmModemLocked, false, false, false, false);
+                    string strFile = "";
+                    uint nFilter = uint.MaxValue;
+                    DateTime dtFilter = DateTimePicker.MinimumDateTime;
+                    m_BranoLin = new BranoLin(ref strFile, nFilter, ref dtFilter, false, false, false, false);
                 }
                 return m_BranoLin;
             }
