@@ -723,7 +723,7 @@ namespace VeldaLin
 			return m_ResourceManager.GetString(strId);
 		}
 
-		uint FilterMaskBase { get { return 0x01000000; } }
+		uint FilterMaskBase { get { return CVeldaLinDefines.cSWCatApp; } }
 
 		string AppKey { get { return 
                                     "HKEY_CURRENT_USER\\SOFTWARE\\JalleTro Inc\\Diagnostics Utility"; } }

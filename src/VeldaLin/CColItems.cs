@@ -9,7 +9,7 @@ namespace VeldaLin
     internal sealed class CColItemWatcherLogs : CColItemFolder
     {
         public CColItemWatcherLogs(ref ZipArchive zipPackage, ref ManualResetEvent cancelEvent, ref CallbackProgress delProgress, ref DateTime timeStart) :
-            base(ref zipPackage, ref cancelEvent, ref delProgress, ref timeStart, 1)
+            base(ref zipPackage, ref cancelEvent, ref delProgress, ref timeStart, CVeldaLinDefines.cSWObjApp)
         {
             ArchiveFolder = "Watcher";
             SourceFolder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "JalleTro", "Logs");
@@ -21,7 +21,7 @@ namespace VeldaLin
     internal sealed class CColItemMbnLogs : CColItemFolder
     {
         public CColItemMbnLogs(ref ZipArchive zipPackage, ref ManualResetEvent cancelEvent, ref CallbackProgress delProgress, ref DateTime timeStart) :
-            base(ref zipPackage, ref cancelEvent, ref delProgress, ref timeStart, 1)
+            base(ref zipPackage, ref cancelEvent, ref delProgress, ref timeStart, CVeldaLinDefines.cSWObjApp)
         {
             ArchiveFolder = "MBN";
             SourceFolder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "JalleTro", "Logs");
@@ -33,7 +33,7 @@ namespace VeldaLin
     internal sealed class CColItemMSILogs : CColItemTempFile
     {
         public CColItemMSILogs(ref ZipArchive zipPackage, ref ManualResetEvent cancelEvent, ref CallbackProgress delProgress, ref DateTime timeStart) :
-            base(ref zipPackage, ref cancelEvent, ref delProgress, ref timeStart, 2)
+            base(ref zipPackage, ref cancelEvent, ref delProgress, ref timeStart, CVeldaLinDefines.cSWObjMSI)
         {
             ArchiveFolder = "MSI";
             SourceFilter = "MSI*.log";
@@ -45,7 +45,7 @@ namespace VeldaLin
     internal sealed class CColItemWebUpdaterCfg : CColItemRegKey
     {
         public CColItemWebUpdaterCfg(ref ZipArchive zipPackage, ref ManualResetEvent cancelEvent, ref CallbackProgress delProgress, ref DateTime timeStart) :
-            base(ref zipPackage, ref cancelEvent, ref delProgress, ref timeStart, 4)
+            base(ref zipPackage, ref cancelEvent, ref delProgress, ref timeStart, CVeldaLinDefines.cSWObjWebUpt)
         {
             ArchiveFolder = "Web Updater";
             RegKey = @"HKEY_CURRENT_USER\SOFTWARE\JalleTro\WebUpdater";
@@ -59,7 +59,7 @@ namespace VeldaLin
         private CDriverLogger m_driverLogger;
 
         public CColItemDriverLogs(ref ZipArchive zipPackage, ref ManualResetEvent cancelEvent, ref CallbackProgress delProgress, ref DateTime timeStart, ref CDriverLogger driverLogger) :
-            base(ref zipPackage, ref cancelEvent, ref delProgress, ref timeStart, 16)
+            base(ref zipPackage, ref cancelEvent, ref delProgress, ref timeStart, CVeldaLinDefines.cSWObjDrv)
         {
             ArchiveFolder = "Driver Logs";
             SourceFilter = "*.etl";
@@ -96,7 +96,7 @@ namespace VeldaLin
     internal sealed class CColItemSystemCrashDump : CColItemFolder
     {
         public CColItemSystemCrashDump(ref ZipArchive zipPackage, ref ManualResetEvent cancelEvent, ref CallbackProgress delProgress, ref DateTime timeStart) :
-            base(ref zipPackage, ref cancelEvent, ref delProgress, ref timeStart, 64)
+            base(ref zipPackage, ref cancelEvent, ref delProgress, ref timeStart, CVeldaLinDefines.cSWObjSysCrash)
         {
             ArchiveFolder = "System Crash Dump";
             SourceFolder = Path.Combine(Environment.ExpandEnvironmentVariables("%WinDir%"), "Minidump");
@@ -108,7 +108,7 @@ namespace VeldaLin
     internal sealed class CColItemSystemEventLogs : CColItemFolder
     {
         public CColItemSystemEventLogs(ref ZipArchive zipPackage, ref ManualResetEvent cancelEvent, ref CallbackProgress delProgress, ref DateTime timeStart) :
-            base(ref zipPackage, ref cancelEvent, ref delProgress, ref timeStart, 128)
+            base(ref zipPackage, ref cancelEvent, ref delProgress, ref timeStart, CVeldaLinDefines.cSWObjSysEvent)
         {
             ArchiveFolder = "System Event Logs";
             SourceFolder = Path.Combine(Environment.ExpandEnvironmentVariables("%WinDir%"), "System32", "winevt", "Logs");
@@ -120,7 +120,7 @@ namespace VeldaLin
     internal sealed class CColItemPersistentLogs : CColItemFolder
     {
         public CColItemPersistentLogs(ref ZipArchive zipPackage, ref ManualResetEvent cancelEvent, ref CallbackProgress delProgress, ref DateTime timeStart) :
-            base(ref zipPackage, ref cancelEvent, ref delProgress, ref timeStart, 128)
+            base(ref zipPackage, ref cancelEvent, ref delProgress, ref timeStart, CVeldaLinDefines.cSWObjSysEvent)
         {
             ArchiveFolder = "Persistent Logs";
             SourceFolder = Path.Combine(Environment.ExpandEnvironmentVariables("%WinDir%"), "System32", "LogFiles", "WMI");
@@ -132,7 +132,7 @@ namespace VeldaLin
     internal sealed class CColItemWERLogs : CColItemFolder
     {
         public CColItemWERLogs(ref ZipArchive zipPackage, ref ManualResetEvent cancelEvent, ref CallbackProgress delProgress, ref DateTime timeStart) :
-            base(ref zipPackage, ref cancelEvent, ref delProgress, ref timeStart, 256)
+            base(ref zipPackage, ref cancelEvent, ref delProgress, ref timeStart, CVeldaLinDefines.cSWObjWer)
         {
             ArchiveFolder = "WER";
             SourceFolder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "Microsoft", "Windows", "WER");
@@ -144,7 +144,7 @@ namespace VeldaLin
     internal sealed class CColItemSetupApiLogs : CColItemFolder
     {
         public CColItemSetupApiLogs(ref ZipArchive zipPackage, ref ManualResetEvent cancelEvent, ref CallbackProgress delProgress, ref DateTime timeStart) :
-            base(ref zipPackage, ref cancelEvent, ref delProgress, ref timeStart, 1024)
+            base(ref zipPackage, ref cancelEvent, ref delProgress, ref timeStart, CVeldaLinDefines.cSWObjSetupApi)
         {
             ArchiveFolder = "SetupApi";
             SourceFolder = Path.Combine(Environment.ExpandEnvironmentVariables("%WinDir%"), "inf");
@@ -156,7 +156,7 @@ namespace VeldaLin
     internal sealed class CColItemMSInfo32 : CColItemCmdResult
     {
         public CColItemMSInfo32(ref ZipArchive zipPackage, ref ManualResetEvent cancelEvent, ref CallbackProgress delProgress, ref DateTime timeStart) :
-            base(ref zipPackage, ref cancelEvent, ref delProgress, ref timeStart, 1024 * 4)
+            base(ref zipPackage, ref cancelEvent, ref delProgress, ref timeStart, CVeldaLinDefines.cSWObjOSInfo)
         {
             ArchiveFolder = "System Info";
             SourceFilter = "MSInfo32.txt";
@@ -170,7 +170,7 @@ namespace VeldaLin
     internal sealed class CColItemIPConfig : CColItemCmdResult
     {
         public CColItemIPConfig(ref ZipArchive zipPackage, ref ManualResetEvent cancelEvent, ref CallbackProgress delProgress, ref DateTime timeStart) :
-            base(ref zipPackage, ref cancelEvent, ref delProgress, ref timeStart, 1024 * 8)
+            base(ref zipPackage, ref cancelEvent, ref delProgress, ref timeStart, CVeldaLinDefines.cSWObjIPCfg)
         {
             ArchiveFolder = "IP Config";
             SourceFilter = "IPConfig.txt";
@@ -184,7 +184,7 @@ namespace VeldaLin
     internal sealed class CColItemProcessesList : CColItemCmdResult
     {
         public CColItemProcessesList(ref ZipArchive zipPackage, ref ManualResetEvent cancelEvent, ref CallbackProgress delProgress, ref DateTime timeStart) :
-            base(ref zipPackage, ref cancelEvent, ref delProgress, ref timeStart, 1024 * 32)
+            base(ref zipPackage, ref cancelEvent, ref delProgress, ref timeStart, CVeldaLinDefines.cSWObjProcs)
         {
             ArchiveFolder = "Processes";
             SourceFilter = "Processes.txt";
@@ -198,7 +198,7 @@ namespace VeldaLin
     internal sealed class CColItemWatcherConfig : CColItemFolder
     {
         public CColItemWatcherConfig(ref ZipArchive zipPackage, ref ManualResetEvent cancelEvent, ref CallbackProgress delProgress, ref DateTime timeStart) :
-            base(ref zipPackage, ref cancelEvent, ref delProgress, ref timeStart, 1024 * 64)
+            base(ref zipPackage, ref cancelEvent, ref delProgress, ref timeStart, CVeldaLinDefines.cSWObjSWCfg)
         {
             ArchiveFolder = "Watcher Config";
             SourceFilter = "WatcherConfig.xml";
@@ -219,7 +219,7 @@ namespace VeldaLin
     internal sealed class CColItemTcpipSettings : CColItemFolder
     {
         public CColItemTcpipSettings(ref ZipArchive zipPackage, ref ManualResetEvent cancelEvent, ref CallbackProgress delProgress, ref DateTime timeStart) :
-            base(ref zipPackage, ref cancelEvent, ref delProgress, ref timeStart, 1024 * 128)
+            base(ref zipPackage, ref cancelEvent, ref delProgress, ref timeStart, CVeldaLinDefines.cSWObjTcpip)
         {
             ArchiveFolder = "TCPIP Settings";
             SourceFolder = Path.Combine(Environment.ExpandEnvironmentVariables("%WinDir%"), "System32", "drivers", "etc");
@@ -238,7 +238,7 @@ namespace VeldaLin
     internal sealed class CColItemDunSettings : CColItemFolder
     {
         public CColItemDunSettings(ref ZipArchive zipPackage, ref ManualResetEvent cancelEvent, ref CallbackProgress delProgress, ref DateTime timeStart) :
-            base(ref zipPackage, ref cancelEvent, ref delProgress, ref timeStart, 1024 * 256)
+            base(ref zipPackage, ref cancelEvent, ref delProgress, ref timeStart, CVeldaLinDefines.cSWObjDun)
         {
             ArchiveFolder = "DUN Settings";
             SourceFolder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "Microsoft", "Network", "Connections", "Pbk");
@@ -250,7 +250,7 @@ namespace VeldaLin
     internal sealed class ColItemElevatedPackage : CColItemRegKey
     {
         public ColItemElevatedPackage(ref ZipArchive zipPackage, ref ManualResetEvent cancelEvent, ref CallbackProgress delProgress, ref DateTime timeStart) :
-            base(ref zipPackage, ref cancelEvent, ref delProgress, ref timeStart, 1024 * 1024 * 1024)
+            base(ref zipPackage, ref cancelEvent, ref delProgress, ref timeStart, CVeldaLinDefines.cSWObjEmbedded)
         {
             ArchiveFolder = "Elevated Package";
         }

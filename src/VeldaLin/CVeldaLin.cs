@@ -14,7 +14,7 @@ namespace VeldaLin
     /// </summary>
     public class CVeldaLin : IVeldaLin
     {
-        private uint m_uiObjs = 0x01000000;             // Collected objects (0x01000000 = Default all application categoy objects to collect)
+        private uint m_uiObjs = CVeldaLinDefines.cSWCatApp;             // Collected objects (0x01000000 = Default all application categoy objects to collect)
         private DateTime m_timeStart = DateTime.Today - TimeSpan.FromDays(7);  // Start for collecting
         private DateTime m_time0 = DateTime.MinValue;    // Start time for the collected objects
 
@@ -563,8 +563,8 @@ namespace VeldaLin
             {
                 if (IsCancelled())
                 {
-                    // 0xFFFFFFFF with a null path marks a cancelled run for the callback.
-                    m_delCompletion.BeginInvoke(null, 0xFFFFFFFF, null, null);
+                    // UInt32.MaxValue with a null path marks a cancelled run for the callback.
+                    m_delCompletion.BeginInvoke(null, UInt32.MaxValue, null, null);
                 }
                 else
                 {

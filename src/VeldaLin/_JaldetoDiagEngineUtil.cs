@@ -20,7 +20,7 @@ namespace VeldaLin
     internal sealed class CColItemAutoplayLogs : CColItemFolder
     {
         public CColItemAutoplayLogs(ref ZipArchive zipPackage, ref ManualResetEvent cancelEvent, ref CallbackProgress delProgress, ref DateTime timeStart) :
-            base(ref zipPackage, ref cancelEvent, ref delProgress, ref timeStart, 1024*2)
+            base(ref zipPackage, ref cancelEvent, ref delProgress, ref timeStart, CVeldaLinDefines.cSWObjAutoplay)
         {
             ArchiveFolder = "Autoplay";
             // Searches the Windows directory only for autoplay.log.
@@ -33,7 +33,7 @@ namespace VeldaLin
     internal sealed class CColItemBUTLogs : CColItemTempFile
     {
         public CColItemBUTLogs(ref ZipArchive zipPackage, ref ManualResetEvent cancelEvent, ref CallbackProgress delProgress, ref DateTime timeStart) :
-            base(ref zipPackage, ref cancelEvent, ref delProgress, ref timeStart, 8)
+            base(ref zipPackage, ref cancelEvent, ref delProgress, ref timeStart, CVeldaLinDefines.cSWObjBUT)
         {
             ArchiveFolder = "BinUpdater";
             SourceFilter = "BinUpdater*.log";
@@ -163,7 +163,7 @@ namespace VeldaLin
         private string[] m_arrATCmds;
 
         public CColItemDeviceInfo(ref ZipArchive zipPackage, ref ManualResetEvent cancelEvent, ref CallbackProgress delProgress, ref DateTime timeStart) :
-            base(ref zipPackage, ref cancelEvent, ref delProgress, ref timeStart, 1024 * 1024)
+            base(ref zipPackage, ref cancelEvent, ref delProgress, ref timeStart, CVeldaLinDefines.cSWObjDevInfo)
         {
             ArchiveFolder = "Device Info";
             SourceFilter = "DeviceInfo.txt";
@@ -386,7 +386,7 @@ namespace VeldaLin
     internal sealed class CColItemDriverConfig : CColItemRegKey
     {
         public CColItemDriverConfig(ref ZipArchive zipPackage, ref ManualResetEvent cancelEvent, ref CallbackProgress delProgress, ref DateTime timeStart) :
-            base(ref zipPackage, ref cancelEvent, ref delProgress, ref timeStart, 512 * 1024)
+            base(ref zipPackage, ref cancelEvent, ref delProgress, ref timeStart, CVeldaLinDefines.cSWObjDrvCfg)
         {
             ArchiveFolder = "Driver Settings";
         }
@@ -432,7 +432,7 @@ namespace VeldaLin
     internal sealed class CColItemDriverInfo : CColItemTempFile
     {
         public CColItemDriverInfo(ref ZipArchive zipPackage, ref ManualResetEvent cancelEvent, ref CallbackProgress delProgress, ref DateTime timeStart) :
-            base(ref zipPackage, ref cancelEvent, ref delProgress, ref timeStart, 16)
+            base(ref zipPackage, ref cancelEvent, ref delProgress, ref timeStart, CVeldaLinDefines.cSWObjDrv)
         {
             ArchiveFolder = "Driver Info";
             SourceFilter = "DriverInfo.txt";
@@ -494,7 +494,7 @@ namespace VeldaLin
     internal sealed class CColItemDriverInstallLogs : CColItemFolder
     {
         public CColItemDriverInstallLogs(ref ZipArchive zipPackage, ref ManualResetEvent cancelEvent, ref CallbackProgress delProgress, ref DateTime timeStart) :
-            base(ref zipPackage, ref cancelEvent, ref delProgress, ref timeStart, 32)
+            base(ref zipPackage, ref cancelEvent, ref delProgress, ref timeStart, CVeldaLinDefines.cSWObjDrvInst)
         {
             ArchiveFolder = "Driver Install";
         }
@@ -544,7 +544,7 @@ namespace VeldaLin
     internal sealed class CColItemAppCrashDump : CColItemFolder
     {
         public CColItemAppCrashDump(ref ZipArchive zipPackage, ref ManualResetEvent cancelEvent, ref CallbackProgress delProgress, ref DateTime timeStart) :
-            base(ref zipPackage, ref cancelEvent, ref delProgress, ref timeStart, 512)
+            base(ref zipPackage, ref cancelEvent, ref delProgress, ref timeStart, CVeldaLinDefines.cSWObjAppCrash)
         {
             FileSearchOption = SearchOption.AllDirectories;
         }
