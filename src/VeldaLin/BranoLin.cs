@@ -199,8 +199,8 @@ namespace VeldaLin
 					// DateTimePicker.MinimumDateTime means no start date was given, so the
 					// engine's stored start time is used. If the picker rejects the value, for
 					// example a date before its MinDate of 1970-01-01, today is used.
-					dateTimePicker.Value = (DateTime)m_initDT == DateTimePicker.MinimumDateTime ?
-											(DateTime)m_iEngine.GetStartTime() : (DateTime)m_initDT;
+					dateTimePicker.Value = m_initDT == DateTimePicker.MinimumDateTime ?
+											m_iEngine.GetStartTime() : m_initDT;
 				}
 				catch (Exception)
 				{

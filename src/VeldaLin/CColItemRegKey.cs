@@ -115,7 +115,7 @@ namespace VeldaLin
         protected void EnumKey(RegistryKey key, StreamWriter sw)
         {
             sw.WriteLine();
-            sw.WriteLine("[{0}]", (object)key.Name);
+            sw.WriteLine("[{0}]", key.Name);
             foreach (string strInKey in key.GetValueNames())
             {
                 try
@@ -123,7 +123,7 @@ namespace VeldaLin
                     object objValue = key.GetValue(strInKey);
                     if (objValue is byte[]) objValue = BitConverter.ToString((byte[])objValue);
                     if (objValue is string[]) objValue = string.Join(", ", (string[])objValue);
-                    sw.WriteLine("'{0}'={1}:'{2}'", (object)strInKey, (object)key.GetValueKind(strInKey), objValue);
+                    sw.WriteLine("'{0}'={1}:'{2}'", strInKey, key.GetValueKind(strInKey), objValue);
                 }
                 catch (Exception e)
                 {

@@ -39,7 +39,7 @@ namespace VeldaLin
             {
                 // Any failure here leaves the field default in place; a registry value that does
                 // not convert to a uint is logged and ignored.
-                m_uiObjs = Convert.ToUInt32(GetRegValue(EngineKey, CollectionFilter, (uint)CVeldaLinDefines.cSWCatApp));
+                m_uiObjs = Convert.ToUInt32(GetRegValue(EngineKey, CollectionFilter, CVeldaLinDefines.cSWCatApp));
                 Console.WriteLine("Collected objects initialized to {0:X}", m_uiObjs); 
             }
             catch (Exception exc)
@@ -364,27 +364,27 @@ namespace VeldaLin
                 archive = ZipFile.Open(m_strPackageName, ZipArchiveMode.Create);
 
                 // The embedded flag is read before the category mask below clears it.
-                bool bElevatedPackage = ((m_uiObjs & (uint)CVeldaLinDefines.cSWObjEmbedded) != 0); // Embeddned elevated package
+                bool bElevatedPackage = ((m_uiObjs & CVeldaLinDefines.cSWObjEmbedded) != 0); // Embeddned elevated package
 
                 // When any category bit is set, every explicit object bit and flag is dropped, and
                 // the objects come only from the categories. The application default 0x01000000
                 // expands to the Watcher, MSI, Web Updater, BUT and software config bits.
-                if((m_uiObjs & (uint)CVeldaLinDefines.cSWCatAll) != 0 ) // if any cateogory objects set
+                if((m_uiObjs & CVeldaLinDefines.cSWCatAll) != 0 ) // if any cateogory objects set
                 {
-                    m_uiObjs &= (uint)CVeldaLinDefines.cSWCatAll;  // when any of the category filters is set use only this category objects
-                    if ((m_uiObjs & (uint)CVeldaLinDefines.cSWCatApp) != 0)  // if application flag set
+                    m_uiObjs &= CVeldaLinDefines.cSWCatAll;  // when any of the category filters is set use only this category objects
+                    if ((m_uiObjs & CVeldaLinDefines.cSWCatApp) != 0)  // if application flag set
                     {
-                        m_uiObjs |= (uint)CVeldaLinDefines.cSWObjApp | (uint)CVeldaLinDefines.cSWObjMSI | (uint)CVeldaLinDefines.cSWObjWebUpt | (uint)CVeldaLinDefines.cSWObjBUT | (uint)CVeldaLinDefines.cSWObjSWCfg; // Application category included application bits
-                        if (Environment.OSVersion.Version.Major >= 6) { m_uiObjs |= (uint)CVeldaLinDefines.cSWObjAppCrash; } // Vista or above: add application crash dumps
+                        m_uiObjs |= CVeldaLinDefines.cSWObjApp | CVeldaLinDefines.cSWObjMSI | CVeldaLinDefines.cSWObjWebUpt | CVeldaLinDefines.cSWObjBUT | CVeldaLinDefines.cSWObjSWCfg; // Application category included application bits
+                        if (Environment.OSVersion.Version.Major >= 6) { m_uiObjs |= CVeldaLinDefines.cSWObjAppCrash; } // Vista or above: add application crash dumps
                     }
-                    if ((m_uiObjs & (uint)CVeldaLinDefines.cSWCatDrv) != 0)  // if driver flag set
-                        m_uiObjs |= (uint)CVeldaLinDefines.cSWObjDrv | (uint)CVeldaLinDefines.cSWObjDrvInst | (uint)CVeldaLinDefines.cSWObjSetupApi | (uint)CVeldaLinDefines.cSWObjDrvCfg; // Driver category included driver bits
-                    if ((m_uiObjs & (uint)CVeldaLinDefines.cSWCatSys) != 0)  // if system flag set
+                    if ((m_uiObjs & CVeldaLinDefines.cSWCatDrv) != 0)  // if driver flag set
+                        m_uiObjs |= CVeldaLinDefines.cSWObjDrv | CVeldaLinDefines.cSWObjDrvInst | CVeldaLinDefines.cSWObjSetupApi | CVeldaLinDefines.cSWObjDrvCfg; // Driver category included driver bits
+                    if ((m_uiObjs & CVeldaLinDefines.cSWCatSys) != 0)  // if system flag set
                     {
-                        m_uiObjs |= (uint)CVeldaLinDefines.cSWObjSysCrash | (uint)CVeldaLinDefines.cSWObjSysEvent | (uint)CVeldaLinDefines.cSWObjAutoplay | (uint)CVeldaLinDefines.cSWObjOSInfo | (uint)CVeldaLinDefines.cSWObjIPCfg | (uint)CVeldaLinDefines.cSWObjProcs | (uint)CVeldaLinDefines.cSWObjTcpip; // System category included system bits
+                        m_uiObjs |= CVeldaLinDefines.cSWObjSysCrash | CVeldaLinDefines.cSWObjSysEvent | CVeldaLinDefines.cSWObjAutoplay | CVeldaLinDefines.cSWObjOSInfo | CVeldaLinDefines.cSWObjIPCfg | CVeldaLinDefines.cSWObjProcs | CVeldaLinDefines.cSWObjTcpip; // System category included system bits
                         if (Environment.OSVersion.Version.Major >= 6)  // Vista or above
                         {
-                            m_uiObjs |= (uint)CVeldaLinDefines.cSWObjWer;  // add WER information
+                            m_uiObjs |= CVeldaLinDefines.cSWObjWer;  // add WER information
                         }   
                         // IntPtr.Size is 8 only for a 64-bit process, not simply a 64-bit OS.
                         if (IntPtr.Size == 8) // this is a 64-bit OS
@@ -392,7 +392,7 @@ namespace VeldaLin
                             Console.WriteLine("Skip MBNInfo collection on 64-bit build");
                         }
                         else
-                            m_uiObjs |= (uint)CVeldaLinDefines.cSWObjMbnInfo;  // add MBN info
+                            m_uiObjs |= CVeldaLinDefines.cSWObjMbnInfo;  // add MBN info
                     }
 
                 }
@@ -401,7 +401,7 @@ namespace VeldaLin
 
                 // Objects collection type 1 collect logs of various types
 
-                if ((m_uiObjs & (uint)CVeldaLinDefines.cSWObjApp) != 0)  
+                if ((m_uiObjs & CVeldaLinDefines.cSWObjApp) != 0)  
                 {
                     // The log items take m_time0, which is DateTime.MinValue, so they get no
                     // start-time limit. The items further down take m_timeStart.
@@ -410,73 +410,73 @@ namespace VeldaLin
                     cols.Add(new CColItemMbnLogs(ref archive, ref m_cancelEvent, ref m_delProgress, ref m_time0));
                 }
 
-                if ((m_uiObjs & (uint)CVeldaLinDefines.cSWObjMSI) != 0)
+                if ((m_uiObjs & CVeldaLinDefines.cSWObjMSI) != 0)
                     cols.Add(new CColItemMSILogs(ref archive,ref m_cancelEvent,ref m_delProgress,ref m_time0));
 
-                if((m_uiObjs & (uint)CVeldaLinDefines.cSWObjWebUpt) != 0)
+                if((m_uiObjs & CVeldaLinDefines.cSWObjWebUpt) != 0)
                     cols.Add(new CColItemWebUpdaterCfg(ref archive, ref m_cancelEvent, ref m_delProgress, ref m_time0));
 
-                if((m_uiObjs & (uint)CVeldaLinDefines.cSWObjBUT) != 0)
+                if((m_uiObjs & CVeldaLinDefines.cSWObjBUT) != 0)
                     cols.Add(new CColItemBUTLogs(ref archive,ref m_cancelEvent,ref m_delProgress,ref m_time0));
 
-                if((m_uiObjs & (uint)CVeldaLinDefines.cSWObjDrv) != 0) 
+                if((m_uiObjs & CVeldaLinDefines.cSWObjDrv) != 0) 
                     cols.Add(new CColItemDriverLogs(ref archive,ref m_cancelEvent,ref m_delProgress,ref m_time0,ref m_driverLogger));
 
-                if((m_uiObjs & (uint)CVeldaLinDefines.cSWObjDrvInst) != 0) 
+                if((m_uiObjs & CVeldaLinDefines.cSWObjDrvInst) != 0) 
                     cols.Add(new CColItemDriverInstallLogs(ref archive,ref m_cancelEvent,ref m_delProgress,ref m_time0));
 
                 // Logs by time
 
-                if((m_uiObjs & (uint)CVeldaLinDefines.cSWObjSysCrash) != 0) 
+                if((m_uiObjs & CVeldaLinDefines.cSWObjSysCrash) != 0) 
                     cols.Add(new CColItemSystemCrashDump(ref archive,ref m_cancelEvent,ref m_delProgress,ref m_timeStart)); //system crash dumps
 
-                if ((m_uiObjs & (uint)CVeldaLinDefines.cSWObjSysEvent) != 0)  // system logs
+                if ((m_uiObjs & CVeldaLinDefines.cSWObjSysEvent) != 0)  // system logs
                 {
                     cols.Add(new CColItemSystemEventLogs(ref archive, ref m_cancelEvent, ref m_delProgress, ref m_timeStart));
                     cols.Add(new CColItemPersistentLogs(ref archive, ref m_cancelEvent, ref m_delProgress, ref m_timeStart));
                 }
 
-                if((m_uiObjs & (uint)CVeldaLinDefines.cSWObjWer) != 0) 
+                if((m_uiObjs & CVeldaLinDefines.cSWObjWer) != 0) 
                     cols.Add(new CColItemWERLogs(ref archive,ref m_cancelEvent,ref m_delProgress,ref m_timeStart)); //system&app reports
 
-                if((m_uiObjs & (uint)CVeldaLinDefines.cSWObjAppCrash) != 0) 
+                if((m_uiObjs & CVeldaLinDefines.cSWObjAppCrash) != 0) 
                     cols.Add(new CColItemAppCrashDump(ref archive,ref m_cancelEvent,ref m_delProgress,ref m_timeStart)); // crash dump (win32 logs)
 
-                if((m_uiObjs & (uint)CVeldaLinDefines.cSWObjSetupApi) != 0) 
+                if((m_uiObjs & CVeldaLinDefines.cSWObjSetupApi) != 0) 
                     cols.Add(new CColItemSetupApiLogs(ref archive,ref m_cancelEvent,ref m_delProgress,ref m_timeStart));
 
-                if((m_uiObjs & (uint)CVeldaLinDefines.cSWObjAutoplay) != 0) 
+                if((m_uiObjs & CVeldaLinDefines.cSWObjAutoplay) != 0) 
                     cols.Add(new CColItemAutoplayLogs(ref archive,ref m_cancelEvent,ref m_delProgress,ref m_timeStart));
 
                 // System/setting info
 
-                if ((m_uiObjs & (uint)CVeldaLinDefines.cSWObjOSInfo) != 0)
+                if ((m_uiObjs & CVeldaLinDefines.cSWObjOSInfo) != 0)
                     cols.Add(new CColItemMSInfo32(ref archive, ref m_cancelEvent, ref m_delProgress, ref m_timeStart));
 
-                if((m_uiObjs & (uint)CVeldaLinDefines.cSWObjIPCfg) != 0) 
+                if((m_uiObjs & CVeldaLinDefines.cSWObjIPCfg) != 0) 
                     cols.Add(new CColItemIPConfig(ref archive,ref m_cancelEvent,ref m_delProgress,ref m_timeStart));
 
-                if ((m_uiObjs & (uint)CVeldaLinDefines.cSWObjMbnInfo) != 0)
+                if ((m_uiObjs & CVeldaLinDefines.cSWObjMbnInfo) != 0)
                 {
                     cols.Add(new CColItemMbnInfo(ref archive, ref m_cancelEvent, ref m_delProgress, ref m_timeStart));
                 }
 
-                if((m_uiObjs & (uint)CVeldaLinDefines.cSWObjProcs) != 0) 
+                if((m_uiObjs & CVeldaLinDefines.cSWObjProcs) != 0) 
                     cols.Add(new CColItemProcessesList(ref archive,ref m_cancelEvent,ref m_delProgress,ref m_timeStart));
 
-                if((m_uiObjs & (uint)CVeldaLinDefines.cSWObjSWCfg) != 0)
+                if((m_uiObjs & CVeldaLinDefines.cSWObjSWCfg) != 0)
                     cols.Add(new CColItemWatcherConfig(ref archive, ref m_cancelEvent, ref m_delProgress, ref m_timeStart));
 
-                if((m_uiObjs & (uint)CVeldaLinDefines.cSWObjTcpip) != 0) 
+                if((m_uiObjs & CVeldaLinDefines.cSWObjTcpip) != 0) 
                     cols.Add(new CColItemTcpipSettings(ref archive,ref m_cancelEvent,ref m_delProgress,ref m_timeStart));
 
-                if((m_uiObjs & (uint)CVeldaLinDefines.cSWObjDun) != 0) 
+                if((m_uiObjs & CVeldaLinDefines.cSWObjDun) != 0) 
                     cols.Add(new CColItemDunSettings(ref archive,ref m_cancelEvent,ref m_delProgress,ref m_timeStart));
 
-                if((m_uiObjs & (uint)CVeldaLinDefines.cSWObjDrvCfg) != 0) 
+                if((m_uiObjs & CVeldaLinDefines.cSWObjDrvCfg) != 0) 
                     cols.Add(new CColItemDriverConfig(ref archive,ref m_cancelEvent,ref m_delProgress,ref m_timeStart));
 
-                if((m_uiObjs & (uint)CVeldaLinDefines.cSWObjDevInfo) != 0) 
+                if((m_uiObjs & CVeldaLinDefines.cSWObjDevInfo) != 0) 
                     cols.Add(new CColItemDeviceInfo(ref archive,ref m_cancelEvent,ref m_delProgress,ref m_timeStart));
 
                 if(bElevatedPackage) // if embedded package

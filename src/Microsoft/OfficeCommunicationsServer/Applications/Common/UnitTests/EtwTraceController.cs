@@ -157,7 +157,7 @@ namespace Microsoft.OfficeCommunicationsServer.Applications.Common.UnitTests
             NativeMethods.EVENT_TRACE_PROPERTIES props = CommonEvenTraceProperties();
             props.WNode.Guid = new NativeMethods.InternalGuid(_guid.ToByteArray());
 
-            uint returnValue = (uint)NativeMethods.FlushTrace(
+            uint returnValue = NativeMethods.FlushTrace(
                 _handle,
                 _sessionName,
                 ref props);
