@@ -258,8 +258,7 @@ namespace VeldaLin
 			{
 				Console.WriteLine(e1.Message);
 				Console.WriteLine(e1.StackTrace);
-				ResourceManager ResMgr = ResourceMgr;
-				MessageBoxEx.Show(this, ResMgr.GetString("IDS_ERR_ENGINE_INIT_FAILURE"), Text, MessageBoxButtons.OK, MessageBoxIcon.Hand, MessageBoxDefaultButton.Button1);
+				MessageBoxEx.Show(this, ResourceMgr.GetString("IDS_ERR_ENGINE_INIT_FAILURE"), Text, MessageBoxButtons.OK, MessageBoxIcon.Hand, MessageBoxDefaultButton.Button1);
 				Close();
 			}
 		}
@@ -543,9 +542,8 @@ namespace VeldaLin
 
 		bool ConfirmClosing()
 		{
-			ResourceManager ResMgr = ResourceMgr;
 			// When embedded, closing is always confirmed without a prompt.
-			return m_bEmbedded || MessageBoxEx.Show(this, ResMgr.GetString("IDS_CLOSE_WARNING"), Text, MessageBoxButtons.YesNo, MessageBoxIcon.Exclamation, MessageBoxDefaultButton.Button2) == DialogResult.Yes;
+			return m_bEmbedded || MessageBoxEx.Show(this, ResourceMgr.GetString("IDS_CLOSE_WARNING"), Text, MessageBoxButtons.YesNo, MessageBoxIcon.Exclamation, MessageBoxDefaultButton.Button2) == DialogResult.Yes;
 		}
 
 		/// <summary>
@@ -653,8 +651,7 @@ namespace VeldaLin
 		{
 			try
 			{
-				ResourceManager ResMgr = ResourceMgr;
-				DialogResult dialogResult = MessageBoxEx.Show(this, string.Format(ResMgr.GetString((uiResult != 0) ? "IDS_SUCCESS_INFO" : "IDS_FAIL_INFO"), Path.GetFileName(strPackagePath)), Text, MessageBoxButtons.YesNo, (uiResult != 0) ? MessageBoxIcon.Information : MessageBoxIcon.Exclamation, MessageBoxDefaultButton.Button1);
+				DialogResult dialogResult = MessageBoxEx.Show(this, string.Format(ResourceMgr.GetString((uiResult != 0) ? "IDS_SUCCESS_INFO" : "IDS_FAIL_INFO"), Path.GetFileName(strPackagePath)), Text, MessageBoxButtons.YesNo, (uiResult != 0) ? MessageBoxIcon.Information : MessageBoxIcon.Exclamation, MessageBoxDefaultButton.Button1);
 				if (dialogResult == DialogResult.Yes)
 				{
 					Process proc = new Process();
