@@ -15,7 +15,7 @@ using Microsoft.Win32;
 
 namespace VeldaLin
 {
-    #region Column items
+    #region Collection items
     //------------------
     internal sealed class CColItemAutoplayLogs : CColItemFolder
     {
@@ -974,8 +974,8 @@ namespace VeldaLin
             foreach (ManagementClass wmiClass in mos.Get())
             {
                 // The text after the first ':' of the class path is taken as the class name.
-                string[] mac = wmiClass.ToString().Split(':');
-                classNames.Add(mac[1]);
+                string[] arrPathParts = wmiClass.ToString().Split(':');
+                classNames.Add(arrPathParts[1]);
             }
             classNames.Sort();
 
@@ -1059,11 +1059,11 @@ namespace VeldaLin
             return null;
         }
 
-        private static string RetrieveSkylightInfo(string strUpdateCode, string strInfo)
+        private static string RetrieveSkylightInfo(string strUpgradeCode, string strInfo)
         {
             try
             {
-                RegistryKey rkUpgradeCodes = RegistryKey.OpenBaseKey(RegistryHive.ClassesRoot, RegistryView.Registry64).OpenSubKey(@"Installer\UpgradeCodes\" + strUpdateCode, false);
+                RegistryKey rkUpgradeCodes = RegistryKey.OpenBaseKey(RegistryHive.ClassesRoot, RegistryView.Registry64).OpenSubKey(@"Installer\UpgradeCodes\" + strUpgradeCode, false);
 
                 if (rkUpgradeCodes == null) return null;
 
